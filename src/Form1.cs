@@ -221,6 +221,8 @@ public class Form1 : Form {
         progressBar1.Name = "progressBar1";
         progressBar1.Size = new System.Drawing.Size(227, 23);
         progressBar1.TabIndex = 1;
+        // button1
+        button1.Click += button1_Click;
         // Form1
         this.AutoScaleDimensions = new System.Drawing.SizeF(6f, 12f);
         this.AutoScaleMode = AutoScaleMode.Font;
