@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -16,8 +17,8 @@ internal class DownLoad
     private const string m_downPackVersionUrl =
         "{0}/static/md5/{1}.json";
 
-    private const string m_qqPlatformUrl =
-        "http://api.gameserver.example/web";
+    private static readonly string m_qqPlatformUrl =
+        ConfigurationManager.AppSettings["PlatformUrl"];
 
 
     private long m_totalSize;
@@ -277,10 +278,10 @@ internal class DownLoad
     }
 
     private void start_process() {
-        string exePath = Application.StartupPath + "/xx/swwmhy.exe ";
+        string exePath = Application.StartupPath + "/xx/swwmhy.exe";
         if (File.Exists(Application.StartupPath + "/xx_tmp/swwmhy.exe"))
         {
-            exePath = Application.StartupPath + "/xx_tmp/swwmhy.exe ";
+            exePath = Application.StartupPath + "/xx_tmp/swwmhy.exe";
         }
 
         string localCfg = Application.StartupPath + "/config.txt";
@@ -294,11 +295,11 @@ internal class DownLoad
                     string path = cfg.Replace("Locatin=", "").Replace("\r", "");
                     if (File.Exists(path + "/xx_tmp/swwmhy.exe"))
                     {
-                        exePath = path + "/xx_tmp/swwmhy.exe ";
+                        exePath = path + "/xx_tmp/swwmhy.exe";
                     }
                     else
                     {
-                        exePath = path + "/xx/swwmhy.exe ";
+                        exePath = path + "/xx/swwmhy.exe";
                     }
 
                     break;

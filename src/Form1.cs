@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -53,7 +54,7 @@ public class Form1 : Form {
 
     private async void InitializeWebViewAsync() {
         try {
-            var url = "https://login.portal.example/oauth2/APP_ID?redirectUri=https://auth.gameserver.example/web/api/partner/login_check";
+            var url = ConfigurationManager.AppSettings["SignInUrl"];
             CoreWebView2Environment cwe = await CoreWebView2Environment.CreateAsync();
             await _webView.EnsureCoreWebView2Async(cwe);
             // 添加请求过滤器
@@ -90,7 +91,7 @@ public class Form1 : Form {
         {
             // 获取请求的URI
             string requestUri = e.Request.Uri;
-            if (requestUri.Contains("https://auth.gameserver.example/web/api/partner/login_check?code="))
+            if (requestUri.Contains(ConfigurationManager.AppSettings["LoginCheckUrl"] + "?code="))
             {
                 bComplete = false;
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(e.Request.Uri);
@@ -126,7 +127,7 @@ public class Form1 : Form {
         {
             HttpWebRequest httpWebRequest =
                 (HttpWebRequest)WebRequest.Create(
-                    $"https://users.portal.example/oauth2/APP_ID/getUserInfo/?accessToken={token}");
+                    $"{ConfigurationManager.AppSettings["UserInfoUrl"]}?accessToken={token}");
             httpWebRequest.Method = "GET";
             using HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             using StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);
