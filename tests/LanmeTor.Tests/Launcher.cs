@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Forms;
@@ -8,12 +9,25 @@ using Xunit;
 
 namespace LanmeTor.Tests;
 
-// Runs the launcher's window as Program does, on its own message loop, until it closes or `done` holds;
-// message boxes are read and dismissed as a user would.
+// Runs the launcher's window as Program does, on a message loop, until it closes or `done` holds; message
+// boxes are read and dismissed as a user would. All windows run on one UI thread, as Mono's WinForms
+// synchronization context stays with the first thread that had one.
 internal static class Launcher {
+    private static readonly BlockingCollection<Action> Windows = new();
+
+    static Launcher() {
+        var thread = new Thread(() => {
+            foreach (var window in Windows.GetConsumingEnumerable())
+                window();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
     public static List<string> Run(Func<Form1, bool> done, int seconds = 30) {
         var messages = new List<string>();
-        var thread = new Thread(() => {
+        var closed = new ManualResetEventSlim();
+        Windows.Add(() => {
             var form = new Form1();
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) => {
@@ -29,10 +43,9 @@ internal static class Launcher {
             timer.Start();
             Application.Run(form);
             timer.Dispose();
+            closed.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(seconds * 1000), "the launcher did not close");
+        Assert.True(closed.Wait(seconds * 1000), "the launcher did not close");
         return messages;
     }
 }
