@@ -50,8 +50,8 @@ while (true) {
         codes.Add(code);
         response.Redirect(request.QueryString["redirectUri"] + "?code=" + code);
     } else if (path.EndsWith("/login_check")) {
-        string token = Guid.NewGuid().ToString("N");
         if (codes.Remove(request.QueryString["code"] ?? "")) {
+            string token = Guid.NewGuid().ToString("N");
             tokens.Add(token);
             answer = new { Code = 0, AccessToken = token };
         } else {

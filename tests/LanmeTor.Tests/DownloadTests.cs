@@ -27,7 +27,7 @@ public class DownloadTests {
             File.WriteAllText(Path.Combine(run, "xx", "old.txt"), "");
             Directory.CreateDirectory(Path.Combine(run, "xx_tmp", Path.GetDirectoryName(Publish)));
             File.WriteAllText(Path.Combine(run, "xx_tmp", Publish), "{\"appVersion\":\"4\"}");
-            File.Copy("swwmhy.exe", Path.Combine(run, "xx_tmp", "swwmhy.exe"));
+            File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "swwmhy.exe"), Path.Combine(run, "xx_tmp", "swwmhy.exe"));
         });
         Assert.Equal("u2", StandIn.GameArguments(Path.Combine(folder, "xx")));
         Assert.False(Directory.Exists(Path.Combine(folder, "xx_tmp")));
