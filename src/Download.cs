@@ -253,7 +253,7 @@ internal class DownLoad
         downloadThread.eventDownloadDone += OnEventDownloadDone;
         m_zipDownUrl = string.Format(m_url, m_CndUrl, mDown_packVersion);
         //当前用最新版本
-        mForm.UpdateProgressBarMaxnum(num);
+        mForm.UpdateProgressBarMaxnum(num / 1024);
         dateTime = DateTime.Now;
         mForm.SetProgressBarVisible(true);
         mForm._webView.Visible = false;
@@ -380,7 +380,7 @@ internal class DownLoad
     private void OnEventDownloadIng(long curDownloadSize)
     {
         //更新进度条的值
-        mForm.UpdateProgressBarCurValue((int)curDownloadSize);
+        mForm.UpdateProgressBarCurValue((int)(curDownloadSize / 1024));
     }
 
     //解压zip

@@ -240,7 +240,7 @@ internal class DownloadThread
     {
         try
         {
-            FileStream fileStream = new FileStream(filename, FileMode.Open);
+            FileStream fileStream = new FileStream(filename, FileMode.Truncate);
             StreamWriter streamWriter = new StreamWriter(fileStream);
             string text = $"PageVersoin={oldVersion}\nCurVersion={newVersion}\nPageName={pageName}";
             if (bDebug)
@@ -318,7 +318,7 @@ internal class DownloadThread
             if (outStream.Length < totalSize)
             {
                 outStream.Seek(outStream.Length, SeekOrigin.Current);
-                request.AddRange((int)outStream.Length);
+                request.AddRange(outStream.Length);
             }
             else
             {
@@ -365,6 +365,7 @@ internal class DownloadThread
         }
         catch (WebException ex)
         {
+            outStream.Close();
             if (ex.Status == WebExceptionStatus.Timeout)
             {
                 Console.WriteLine("读写操作超时");
@@ -374,7 +375,13 @@ internal class DownloadThread
             else
             {
                 Console.WriteLine("发生其他类型的Web异常");
+                MessageBox.Show("文件下载失败，请检查网络后再次尝试。");
+                Environment.Exit(0);
             }
+        }
+        finally
+        {
+            outStream.Close();
         }
 
         eventDownloadDone();

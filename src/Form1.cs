@@ -62,7 +62,7 @@ public class Form1 : Form {
             // 注册事件处理器
             _webView.CoreWebView2.WebResourceRequested += CoreWebView2_WebResourceRequested;
             _webView.CoreWebView2.Navigate(url);
-        } catch (Exception edgeError) {
+        } catch (WebView2RuntimeNotFoundException edgeError) {
             string path = Application.StartupPath + "/MicrosoftEdgeWebview2Setup.exe";
             Process proces = new Process();
             proces.StartInfo.FileName = path;

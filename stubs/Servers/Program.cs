@@ -2,7 +2,7 @@
 // on port, the game's login_check and API on port+1, and on port+2 the CDN that serves the game pack (the
 // stand-in game swwmhy.exe beside this program, with a publish.txt of the pack version). Separate ports, as
 // separate hosts, keep each within the client's two connections a host.
-// Start: Servers.exe [port=8901] [version=1] [userId=10001] [fcm=false] [cardState=1]
+// Start: Servers.exe [port=8901] [version=1] [userId=10001] [fcm=false] [cardState=1] [packStatus=200]
 // Each request is printed as a line "GET <path and query> [Range]".
 using System;
 using System.Collections.Generic;
@@ -13,7 +13,7 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json;
 
-var options = new Dictionary<string, string> { ["port"] = "8901", ["version"] = "1", ["userId"] = "10001", ["fcm"] = "false", ["cardState"] = "1" };
+var options = new Dictionary<string, string> { ["port"] = "8901", ["version"] = "1", ["userId"] = "10001", ["fcm"] = "false", ["cardState"] = "1", ["packStatus"] = "200" };
 foreach (var arg in args)
     options[arg.Split('=')[0]] = arg.Substring(arg.IndexOf('=') + 1);
 int port = int.Parse(options["port"]);
@@ -63,6 +63,8 @@ while (true) {
             : new { code = 1, msg = "invalid accessToken" };
     } else if (path.Contains("/static/md5/")) {
         answer = new { cdn, version };
+    } else if (path == packPath && options["packStatus"] != "200") {
+        response.StatusCode = int.Parse(options["packStatus"]);
     } else if (path == packPath) {
         long from = range == null ? 0 : long.Parse(range.Substring("bytes=".Length).Split('-')[0]);
         if (range != null) {

@@ -19,6 +19,10 @@ public class CoreWebView2Environment {
     }
 }
 
+// What the real environment throws where no WebView2 runtime is installed; the stand-in never throws it.
+public class WebView2RuntimeNotFoundException : Exception {
+}
+
 public class CoreWebView2 {
     private readonly WinForms.WebView2 view;
     private readonly List<Regex> filters = new();

@@ -45,6 +45,14 @@ public class DownloadTests {
     }
 
     [Fact]
+    public void FailedDownloadIsToldAndTheLauncherExitsWithoutUnpacking() {
+        using var standIn = new StandIn("userId=u5", "version=3", "packStatus=500");
+        string folder = StandIn.Launch(running: StandIn.ConfirmMessage);
+        Assert.Contains("GET " + Zip, standIn.Requests);
+        Assert.False(Directory.Exists(Path.Combine(folder, "xx")));
+    }
+
+    [Fact]
     public void LocationInConfigMovesDownloadUnpackAndStart() {
         using var standIn = new StandIn("userId=u4", "version=3");
         string elsewhere = Path.Combine(Path.GetTempPath(), "lanmetor-" + System.Guid.NewGuid().ToString("N"));

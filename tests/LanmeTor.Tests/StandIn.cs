@@ -37,7 +37,7 @@ internal sealed class StandIn : IDisposable {
     }
 
     // Runs the launcher's program in a new folder, with this test run's config, until it exits.
-    public static string Launch(Action<string> prepare = null) {
+    public static string Launch(Action<string> prepare = null, Action running = null) {
         string folder = Path.Combine(Path.GetTempPath(), "lanmetor-" + Guid.NewGuid().ToString("N"));
         string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
         Directory.CreateDirectory(folder);
@@ -46,11 +46,21 @@ internal sealed class StandIn : IDisposable {
         File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, Path.Combine(folder, "LanmeTor.exe.config"));
         prepare?.Invoke(folder);
         using var launcher = Process.Start(Path.Combine(folder, "LanmeTor.exe"));
+        running?.Invoke();
         if (!launcher.WaitForExit(30000)) {
             launcher.Kill();
             Assert.Fail("the launcher did not exit");
         }
         return folder;
+    }
+
+    // Clicks OK on the message box that the launcher shows, as a user would (xdotool, on the same X display).
+    public static void ConfirmMessage() {
+        using var xdotool = Process.Start("xdotool", "search --sync --onlyvisible --name ^OK$ mousemove --window %1 40 10 click 1");
+        if (!xdotool.WaitForExit(30000)) {
+            xdotool.Kill();
+            Assert.Fail("the launcher showed no message");
+        }
     }
 
     // What the stand-in game recorded of its arguments, once it has run.
