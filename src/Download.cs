@@ -24,7 +24,7 @@ internal class DownLoad
     private long m_totalSize;
     private const string m_md5 = "";
     private DateTime dateTime;
-    private string m_CndUrl = "";
+    private string m_CdnUrl = "";
     private string m_zipDownUrl = "";
     private string m_serverVersion = "0";
     private string mDown_packVersion = "0";
@@ -48,13 +48,13 @@ internal class DownLoad
         Application.StartupPath + "/xx_tmp/swwmhy_Data/StreamingAssets/Windows/publish.txt";
 
     private string localCfgPath = Application.StartupPath + "/config.txt";
-    private string mUseInfo;
+    private string mUserId;
     private readonly Form1 mForm;
 
-    public DownLoad(string useInfo, Form1 form)
+    public DownLoad(string userId, Form1 form)
     {
         mForm = form;
-        mUseInfo = useInfo;
+        mUserId = userId;
     }
 
 
@@ -93,7 +93,7 @@ internal class DownLoad
             mDown_packVersion = m_serverVersion;
         }
 
-        string packVersion = DownloadThread.InitPublishVerion(m_publishFilePath, m_publishTempFilePath);
+        string packVersion = DownloadThread.InitPublishVersion(m_publishFilePath, m_publishTempFilePath);
         if (int.Parse(mDown_packVersion) > int.Parse(packVersion))
         {
             bDown = true;
@@ -104,15 +104,15 @@ internal class DownLoad
 
     private void InitPageVersion()
     {
-        string[] ccontent = GetVersionContent();
-        if (ccontent == null)
+        string[] content = GetVersionContent();
+        if (content == null)
         {
             return;
         }
 
-        for (int i = 0; i < ccontent.Length; i++)
+        for (int i = 0; i < content.Length; i++)
         {
-            string item = ccontent[i];
+            string item = content[i];
             if (item.Contains("PageVersoin") && m_curPageVersion == "0")
             {
                 m_curPageVersion = item.Replace("PageVersoin=", "").Replace("\r", "");
@@ -154,7 +154,7 @@ internal class DownLoad
         }
 
         var downServerMd5 = DownloadThread.DownServerMD5(string.Format(m_downPackVersionUrl, m_qqPlatformUrl, m_pageName));
-        m_CndUrl = downServerMd5.cdn;
+        m_CdnUrl = downServerMd5.cdn;
         m_serverVersion = downServerMd5.version;
     }
 
@@ -251,9 +251,9 @@ internal class DownLoad
         DownloadThread downloadThread = new DownloadThread();
         downloadThread.eventDownloadIng += OnEventDownloadIng;
         downloadThread.eventDownloadDone += OnEventDownloadDone;
-        m_zipDownUrl = string.Format(m_url, m_CndUrl, mDown_packVersion);
+        m_zipDownUrl = string.Format(m_url, m_CdnUrl, mDown_packVersion);
         //当前用最新版本
-        mForm.UpdateProgressBarMaxnum(num / 1024);
+        mForm.UpdateProgressBarMaximum(num / 1024);
         dateTime = DateTime.Now;
         mForm.SetProgressBarVisible(true);
         mForm._webView.Visible = false;
@@ -313,7 +313,7 @@ internal class DownLoad
             var info = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = exePath,
-                Arguments = mUseInfo,
+                Arguments = mUserId,
                 WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal
             };
             
@@ -349,7 +349,7 @@ internal class DownLoad
     private long InitSize()
     {
         CheckVersion();
-        m_zipDownUrl = string.Format(m_url, m_CndUrl, mDown_packVersion);
+        m_zipDownUrl = string.Format(m_url, m_CdnUrl, mDown_packVersion);
         string downLoadUrl = String.Format(m_zipDownUrl, mDown_packVersion);
         m_totalSize = DownloadThread.GetDownLoadSize(downLoadUrl);
         return m_totalSize;

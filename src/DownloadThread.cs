@@ -164,7 +164,7 @@ internal class DownloadThread
     /// </summary>
     /// <param name="filename"></param>
     /// <returns></returns>
-    public static string InitPublishVerion(string filename, string filetempname)
+    public static string InitPublishVersion(string filename, string filetempname)
     {
         try
         {

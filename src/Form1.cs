@@ -62,20 +62,20 @@ public class Form1 : Form {
             // 注册事件处理器
             _webView.CoreWebView2.WebResourceRequested += CoreWebView2_WebResourceRequested;
             _webView.CoreWebView2.Navigate(url);
-        } catch (WebView2RuntimeNotFoundException edgeError) {
+        } catch (WebView2RuntimeNotFoundException) {
             string path = Application.StartupPath + "/MicrosoftEdgeWebview2Setup.exe";
-            Process proces = new Process();
-            proces.StartInfo.FileName = path;
-            proces.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
-            if (!proces.Start()) {
+            Process process = new Process();
+            process.StartInfo.FileName = path;
+            process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+            if (!process.Start()) {
                 MessageBox.Show("安装失败");
                 Application.Exit();
                 return;
             }
-            proces.StartInfo.UseShellExecute = true;
+            process.StartInfo.UseShellExecute = true;
             await Task.Run(() =>
             {
-                proces.WaitForExit();
+                process.WaitForExit();
             });
             Application.Restart();
             return;
@@ -106,7 +106,7 @@ public class Form1 : Form {
                     return;
                 }
 
-                GetUseInfo(tokenInfo.AccessToken);
+                GetUserInfo(tokenInfo.AccessToken);
             }
         }
         catch (Exception ex)
@@ -121,7 +121,7 @@ public class Form1 : Form {
         }
     }
 
-    private void GetUseInfo(string token)
+    private void GetUserInfo(string token)
     {
         try
         {
@@ -132,32 +132,32 @@ public class Form1 : Form {
             using HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             using StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);
             bool bError = false;
-            UseInfo useInfo = JsonConvert.DeserializeObject<UseInfo>(streamReader.ReadToEnd());
-            if (useInfo.code != 0)
+            UserInfo userInfo = JsonConvert.DeserializeObject<UserInfo>(streamReader.ReadToEnd());
+            if (userInfo.code != 0)
             {
                 bError = true;
             }
             else
             {
-                if (useInfo.fcm)
+                if (userInfo.fcm)
                 {
                     bError = true;
                     MessageBox.Show("未成年或者身份信息不完善");
                 }
-                else if (useInfo.cardState == 0)
+                else if (userInfo.cardState == 0)
                 {
                     bError = true;
                     MessageBox.Show("未实名认证");
                 }
             }
 
-            if (bError || string.IsNullOrEmpty(useInfo.userId))
+            if (bError || string.IsNullOrEmpty(userInfo.userId))
             {
                 MessageBox.Show("userId is Null");
                 Close();
                 return;
             }
-            StartDonwLoad(useInfo.userId);
+            StartDownload(userInfo.userId);
         }
         catch (Exception ex)
         {
@@ -170,14 +170,14 @@ public class Form1 : Form {
     /// <summary>
     /// 开始下载
     /// </summary>
-    /// <param name="useInfo"></param>
-    private void StartDonwLoad(string useInfo)
+    /// <param name="userId"></param>
+    private void StartDownload(string userId)
     {
-        if (string.IsNullOrEmpty(useInfo)) {
+        if (string.IsNullOrEmpty(userId)) {
             Close();
             return;
         }
-        DownLoad downLoad = new DownLoad(useInfo, this);
+        DownLoad downLoad = new DownLoad(userId, this);
         downLoad.Start();
     }
 
@@ -186,7 +186,7 @@ public class Form1 : Form {
         progressBar1.Value = value;
         label1.Text = "正在下载资源：" + $"{(float)value / (float)progressBar1.Maximum * 100f:F}" + "%";
     }
-    public void UpdateProgressBarMaxnum(long value) {
+    public void UpdateProgressBarMaximum(long value) {
         progressBar1.Maximum = (int)value;
     }
     public void SetProgressBarVisible(bool isVisible) {

@@ -6,7 +6,7 @@ public class TokenInfo {
     public string AccessToken { get; set; }
 }
 
-public class UseInfo {
+public class UserInfo {
     public int code { get; set; }
     public bool fcm { get; set; }
     public int cardState { get; set; }
