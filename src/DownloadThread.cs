@@ -46,25 +46,18 @@ internal class DownloadThread
     /// <param name="filename"></param>
     /// <returns></returns>
     public static string GetMD5FromFile(string filename) {
-        try
-        {
-            FileStream inputFile = new FileStream(filename, FileMode.Open);
-            MD5CryptoServiceProvider md5Provider = new MD5CryptoServiceProvider();
-            byte[] hashBytes = md5Provider.ComputeHash(inputFile);
-            inputFile.Close();
+        FileStream inputFile = new FileStream(filename, FileMode.Open);
+        MD5CryptoServiceProvider md5Provider = new MD5CryptoServiceProvider();
+        byte[] hashBytes = md5Provider.ComputeHash(inputFile);
+        inputFile.Close();
 
-            StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < hashBytes.Length; i++)
-            {
-                sb.Append(hashBytes[i].ToString("X2"));
-            }
-
-            return sb.ToString();
-        }
-        catch (Exception)
+        StringBuilder sb = new StringBuilder();
+        for (int i = 0; i < hashBytes.Length; i++)
         {
-            throw;
+            sb.Append(hashBytes[i].ToString("X2"));
         }
+
+        return sb.ToString();
     }
 
     /// <summary>
@@ -74,28 +67,21 @@ internal class DownloadThread
     /// <returns></returns>
     public static string ReadVersion(string filename)
     {
-        try
-        {
-            FileStream fileStream = new FileStream(filename, FileMode.Open);
-            StreamReader streamReader = new StreamReader(fileStream);
-            //page_version = ?
-            string text = streamReader.ReadLine();
-            if (text != null)
-                text = text.Replace("PageVersoin=", "");
-            //current_version = ?
-            string text2 = streamReader.ReadLine();
-            if (text2 != null)
-                text2 = text2.Replace("CurVersion=", "");
-            streamReader.Close();
-            fileStream.Close();
-            if (text2 == null && text != null)
-                text2 = text;
-            return text2;
-        }
-        catch (Exception)
-        {
-            throw;
-        }
+        FileStream fileStream = new FileStream(filename, FileMode.Open);
+        StreamReader streamReader = new StreamReader(fileStream);
+        //page_version = ?
+        string text = streamReader.ReadLine();
+        if (text != null)
+            text = text.Replace("PageVersoin=", "");
+        //current_version = ?
+        string text2 = streamReader.ReadLine();
+        if (text2 != null)
+            text2 = text2.Replace("CurVersion=", "");
+        streamReader.Close();
+        fileStream.Close();
+        if (text2 == null && text != null)
+            text2 = text;
+        return text2;
     }
 
     /// <summary>
@@ -105,58 +91,51 @@ internal class DownloadThread
     /// <returns></returns>
     public static string[] InitPageVersion(string filename)
     {
-        try
+        FileStream fileStream = new FileStream(filename, FileMode.Open);
+        StreamReader streamReader = new StreamReader(fileStream);
+        //page_version = 0
+        string[] array = new string[5] { "", "", "", "", "" };
+        int num = 0;
+        while (true)
         {
-            FileStream fileStream = new FileStream(filename, FileMode.Open);
-            StreamReader streamReader = new StreamReader(fileStream);
-            //page_version = 0
-            string[] array = new string[5] { "", "", "", "", "" };
-            int num = 0;
-            while (true)
+            string text = streamReader.ReadLine();
+            if (text == null)
+                break;
+            if (text.Contains("PageVersoin"))
             {
-                string text = streamReader.ReadLine();
-                if (text == null)
-                    break;
-                if (text.Contains("PageVersoin"))
-                {
-                    string text3 = text.Replace("PageVersoin=", "");
-                    array[num] = "PageVersoin:" + text3;
-                }
-                else if (text.Contains("CurVersion"))
-                {
-                    string text4 = text.Replace("CurVersion=", "");
-                    array[num] = "CurVersion:" + text4;
-                }
-                else if (text.Contains("PageName"))
-                {
-                    string text5 = text.Replace("PageName=", "");
-                    array[num] = "PageName:" + text5;
-                }
-                else if (text.Contains("DeBugTest"))
-                {
-                    string text6 = text.Replace("DeBugTest=", "");
-                    array[num] = "DeBugTest:" + text6;
-                }
-                else if (text.Contains("EnableSize"))
-                {
-                    string text7 = text.Replace("EnableSize=", "");
-                    array[num] = "EnableSize:" + text7;
-                }
-                else if (text.Contains("Locatin"))
-                {
-                    string text8 = text.Replace("Locatin=", "");
-                    array[num] = "Locatin:" + text8;
-                }
-                num++;
+                string text3 = text.Replace("PageVersoin=", "");
+                array[num] = "PageVersoin:" + text3;
             }
-            streamReader.Close();
-            fileStream.Close();
-            return array;
+            else if (text.Contains("CurVersion"))
+            {
+                string text4 = text.Replace("CurVersion=", "");
+                array[num] = "CurVersion:" + text4;
+            }
+            else if (text.Contains("PageName"))
+            {
+                string text5 = text.Replace("PageName=", "");
+                array[num] = "PageName:" + text5;
+            }
+            else if (text.Contains("DeBugTest"))
+            {
+                string text6 = text.Replace("DeBugTest=", "");
+                array[num] = "DeBugTest:" + text6;
+            }
+            else if (text.Contains("EnableSize"))
+            {
+                string text7 = text.Replace("EnableSize=", "");
+                array[num] = "EnableSize:" + text7;
+            }
+            else if (text.Contains("Locatin"))
+            {
+                string text8 = text.Replace("Locatin=", "");
+                array[num] = "Locatin:" + text8;
+            }
+            num++;
         }
-        catch (Exception)
-        {
-            throw;
-        }
+        streamReader.Close();
+        fileStream.Close();
+        return array;
     }
 
     /// <summary>
@@ -166,41 +145,34 @@ internal class DownloadThread
     /// <returns></returns>
     public static string InitPublishVersion(string filename, string filetempname)
     {
-        try
+        string text = "0";
+        string name = "";
+        bool flag = false;
+        if (File.Exists(filename))
         {
-            string text = "0";
-            string name = "";
-            bool flag = false;
-            if (File.Exists(filename))
-            {
-                name = filename;
-                flag = true;
-            }
-            else if (File.Exists(filetempname))
-            {
-                name = filetempname;
-                flag = true;
-            }
-            if (flag)
-            {
-                FileStream fileStream = new FileStream(name, FileMode.Open);
-                StreamReader streamReader = new StreamReader(fileStream);
-                var publishContent = new PublishJson();
-                if (streamReader != null)
-                {
-                    string Response = streamReader.ReadToEnd();
-                    publishContent = JsonConvert.DeserializeObject<PublishJson>(Response);
-                }
-                streamReader.Close();
-                fileStream.Close();
-                text = publishContent.appVersion;
-            }
-            return text;
+            name = filename;
+            flag = true;
         }
-        catch (Exception ex)
+        else if (File.Exists(filetempname))
         {
-            throw;
+            name = filetempname;
+            flag = true;
         }
+        if (flag)
+        {
+            FileStream fileStream = new FileStream(name, FileMode.Open);
+            StreamReader streamReader = new StreamReader(fileStream);
+            var publishContent = new PublishJson();
+            if (streamReader != null)
+            {
+                string Response = streamReader.ReadToEnd();
+                publishContent = JsonConvert.DeserializeObject<PublishJson>(Response);
+            }
+            streamReader.Close();
+            fileStream.Close();
+            text = publishContent.appVersion;
+        }
+        return text;
     }
 
     /// <summary>
@@ -210,23 +182,16 @@ internal class DownloadThread
     /// <returns></returns>
     public static string ReadCDNVersion(string filename)
     {
-        try
-        {
-            FileStream fileStream = new FileStream(filename, FileMode.Open);
-            StreamReader streamReader = new StreamReader(fileStream);
-            string text = streamReader.ReadLine();
-            if (text != null)
-                text = text.Replace("version=", "");
-            streamReader.Close();
-            fileStream.Close();
-            if (text == null)
-                text = "0";
-            return text;
-        }
-        catch (Exception)
-        {
-            throw;
-        }
+        FileStream fileStream = new FileStream(filename, FileMode.Open);
+        StreamReader streamReader = new StreamReader(fileStream);
+        string text = streamReader.ReadLine();
+        if (text != null)
+            text = text.Replace("version=", "");
+        streamReader.Close();
+        fileStream.Close();
+        if (text == null)
+            text = "0";
+        return text;
     }
 
     /// <summary>
@@ -238,21 +203,14 @@ internal class DownloadThread
     /// <param name="bDebug"></param>
     public static void WriteVersion(string filename, string oldVersion, string newVersion, string pageName, bool bDebug = false)
     {
-        try
-        {
-            FileStream fileStream = new FileStream(filename, FileMode.Truncate);
-            StreamWriter streamWriter = new StreamWriter(fileStream);
-            string text = $"PageVersoin={oldVersion}\nCurVersion={newVersion}\nPageName={pageName}";
-            if (bDebug)
-                text += "\nDeBugTest=1";
-            streamWriter.WriteLine(text);
-            streamWriter.Close();
-            fileStream.Close();
-        }
-        catch (Exception)
-        {
-            throw;
-        }
+        FileStream fileStream = new FileStream(filename, FileMode.Truncate);
+        StreamWriter streamWriter = new StreamWriter(fileStream);
+        string text = $"PageVersoin={oldVersion}\nCurVersion={newVersion}\nPageName={pageName}";
+        if (bDebug)
+            text += "\nDeBugTest=1";
+        streamWriter.WriteLine(text);
+        streamWriter.Close();
+        fileStream.Close();
     }
 
     /// <summary>
@@ -427,21 +385,14 @@ internal class DownloadThread
     /// <returns></returns>
     public static MD5Json DownServerMD5(string url)
     {
-        try
-        {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            request.Method = "GET";
-            Stream streamReceive = request.GetResponse().GetResponseStream();
-            Encoding encoding = Encoding.GetEncoding("utf-8");
-            StreamReader streamReader = new StreamReader(streamReceive, encoding);
-            string strResult = streamReader.ReadToEnd();
-            streamReader.Close();
-            streamReceive.Close();
-            return JsonConvert.DeserializeObject<MD5Json>(strResult);
-        }
-        catch (Exception)
-        {
-            throw;
-        }
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+        request.Method = "GET";
+        Stream streamReceive = request.GetResponse().GetResponseStream();
+        Encoding encoding = Encoding.GetEncoding("utf-8");
+        StreamReader streamReader = new StreamReader(streamReceive, encoding);
+        string strResult = streamReader.ReadToEnd();
+        streamReader.Close();
+        streamReceive.Close();
+        return JsonConvert.DeserializeObject<MD5Json>(strResult);
     }
 }
