@@ -70,7 +70,7 @@ internal class DownLoad
                     DeleteFolder(m_unzipFile);
                     Directory.Move(m_unzipFile_tmp, m_unzipFile);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             }

@@ -356,8 +356,6 @@ internal class DownloadThread
         Console.WriteLine("URL=" + URL);
         try
         {
-            long num = 0;
-
             HttpWebRequest httpWebRequest = (HttpWebRequest)HttpWebRequest.Create(URL);
             httpWebRequest.MaximumAutomaticRedirections = 4;
             httpWebRequest.MaximumResponseHeadersLength = 4;
@@ -365,16 +363,13 @@ internal class DownloadThread
             HttpWebResponse resp = (HttpWebResponse)httpWebRequest.GetResponse();
             long downloadSize = resp.ContentLength;
             resp.Close();
-            num += downloadSize;
-            if (resp != null)
-                resp.Close();
             if (httpWebRequest != null)
                 httpWebRequest.Abort();
-            return num;
+            return downloadSize;
         }
         catch (Exception)
         {
-            return (long)0;
+            return 0;
         }
     }
 

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
-using LanmeTor;
 
 namespace LanmeTor;
 
@@ -184,7 +183,7 @@ public class Form1 : Form {
 
     public void UpdateProgressBarCurValue(int value) {
         progressBar1.Value = value;
-        label1.Text = "正在下载资源：" + $"{(float)value / (float)progressBar1.Maximum * 100f:F}" + "%";
+        label1.Text = "正在下载资源：" + $"{(float)value / progressBar1.Maximum * 100f:F}" + "%";
     }
     public void UpdateProgressBarMaximum(long value) {
         progressBar1.Maximum = (int)value;
